@@ -8,6 +8,6 @@ out="$here/tests/bin/Debug/net48"
 ln -sfn "$here/stubs/runtime" "$out/runtime"
 export HOME=$(mktemp -d)
 coproc server { exec python3 -u "$here/stubs/license_server.py" 2>/dev/null; }
-trap 'kill $server_PID 2>/dev/null' EXIT
+trap 'kill $server_PID 2>/dev/null; rm -rf "$HOME"' EXIT
 read -r _ <&"${server[0]}" || true
 xvfb-run -a mono "$out/xunit.console.exe" "$out/Transcriber.Tests.dll" -noshadow "$@"
