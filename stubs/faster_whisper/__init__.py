@@ -32,11 +32,10 @@ class WhisperModel:
         return segments(words), TranscriptionInfo("en")
 
 def segments(words):
-    group = []
+    groups = []
     for word in words:
-        if group and word[0] - group[-1][1] >= PAUSE:
-            yield Segment(group[0][0], group[-1][1], " ".join(w for _, _, w in group))
-            group = []
-        group.append(word)
-    if group:
+        if not groups or word[0] - groups[-1][-1][1] >= PAUSE:
+            groups.append([])
+        groups[-1].append(word)
+    for group in groups:
         yield Segment(group[0][0], group[-1][1], " ".join(w for _, _, w in group))
