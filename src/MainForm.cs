@@ -23,7 +23,7 @@ sealed class MainForm:Form{
   openFolder=new Button{Text="Открыть папку с результатами",Bounds=new Rectangle(30,501,285,36),Enabled=false};openFolder.Click+=delegate{if(media!=null)Process.Start(new ProcessStartInfo("explorer.exe",Common.Quote(Path.GetDirectoryName(media))){UseShellExecute=true});};
   // Server status is fetched only after the window is shown, and never in preview mode, so
   // off-screen rendering needs no network.
-  Label out2=new Label{Text="Результат: TXT · таймкоды · SRT",Bounds=new Rectangle(393,510,334,25)};Controls.AddRange(new Control[]{title,intro,trial,activate,choose,fileLabel,language,start,status,log,openFolder,out2});Shown+=async delegate{if(!AppEntry.Preview) await RefreshServer();};RefreshLicense();FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){MessageBox.Show("Дождитесь завершения расшифровки.");e.Cancel=true;}};
+  Label resultFormats=new Label{Text="Результат: TXT · таймкоды · SRT",Bounds=new Rectangle(393,510,334,25)};Controls.AddRange(new Control[]{title,intro,trial,activate,choose,fileLabel,language,start,status,log,openFolder,resultFormats});Shown+=async delegate{if(!AppEntry.Preview) await RefreshServer();};RefreshLicense();FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){MessageBox.Show("Дождитесь завершения расшифровки.");e.Cancel=true;}};
  }
  void RefreshLicense(){trial.Text=LicenseClient.Description;activate.Text=LicenseClient.Active?"Активирована":"Лицензия";}
  /// <summary>
@@ -53,10 +53,10 @@ sealed class MainForm:Form{
  /// arrives on stdin, so the embedded script is written after the process starts.
  /// </summary>
  internal static int RunPython(string media,string lang){
-  string fixedCode="import sys; exec(compile(sys.stdin.read(), '<transcribe>', 'exec'))";
+  string loader="import sys; exec(compile(sys.stdin.read(), '<transcribe>', 'exec'))";
   // Models are read from the models folder beside the executable with the hub set offline, and the
   // thread count is capped at four.
-  ProcessStartInfo info=new ProcessStartInfo(Path.Combine(Common.Root,"runtime","python.exe"),"-c "+Common.Quote(fixedCode)+" "+Common.Quote(media)+(lang==null?"":" --lang "+Common.Quote(lang)));info.UseShellExecute=false;info.CreateNoWindow=true;info.RedirectStandardInput=true;info.RedirectStandardOutput=true;info.RedirectStandardError=true;info.StandardOutputEncoding=Encoding.UTF8;info.StandardErrorEncoding=Encoding.UTF8;info.WorkingDirectory=Common.Root;info.EnvironmentVariables["HF_HOME"]=Path.Combine(Common.Root,"models");info.EnvironmentVariables["HF_HUB_OFFLINE"]="1";info.EnvironmentVariables["HF_HUB_DISABLE_TELEMETRY"]="1";info.EnvironmentVariables["PYTHONUTF8"]="1";info.EnvironmentVariables["OMP_NUM_THREADS"]="4";
+  ProcessStartInfo info=new ProcessStartInfo(Path.Combine(Common.Root,"runtime","python.exe"),"-c "+Common.Quote(loader)+" "+Common.Quote(media)+(lang==null?"":" --lang "+Common.Quote(lang)));info.UseShellExecute=false;info.CreateNoWindow=true;info.RedirectStandardInput=true;info.RedirectStandardOutput=true;info.RedirectStandardError=true;info.StandardOutputEncoding=Encoding.UTF8;info.StandardErrorEncoding=Encoding.UTF8;info.WorkingDirectory=Common.Root;info.EnvironmentVariables["HF_HOME"]=Path.Combine(Common.Root,"models");info.EnvironmentVariables["HF_HUB_OFFLINE"]="1";info.EnvironmentVariables["HF_HUB_DISABLE_TELEMETRY"]="1";info.EnvironmentVariables["PYTHONUTF8"]="1";info.EnvironmentVariables["OMP_NUM_THREADS"]="4";
   // The script's worker default is patched to at most four, and for automatic detection the
   // language keyword becomes None. If either text is absent, Replace leaves the script unchanged.
   // Disposing the writer closes stdin so the script can run. Output only reaches the first open
