@@ -7,14 +7,14 @@
  */
 using System;using System.Diagnostics;using System.Drawing;using System.IO;using System.Linq;using System.Text;using System.Threading.Tasks;using System.Windows.Forms;
 sealed class MainForm:Form{
- Button choose,start,activate,openFolder;ComboBox language;Label status,fileLabel,trial;TextBox log;string media;bool busy;
+ Button choose,start,activate,openFolder;ComboBox language;Label status,fileLabel,licenseStatus;TextBox log;string media;bool busy;
  internal MainForm(){
   Text="Локальный транскрибатор";ClientSize=new Size(760,560);StartPosition=FormStartPosition.CenterScreen;Font=new Font("Segoe UI",10);FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;
   Label title=new Label{Text="Из записи — в текст",Bounds=new Rectangle(28,22,690,42),Font=new Font("Segoe UI",23,FontStyle.Bold)};
   Label intro=new Label{Text="Аудио и видео обрабатываются на вашем компьютере. Для проверки лицензии нужен интернет.",Bounds=new Rectangle(30,72,700,28)};
   // The label and button are reread after the dialog closes, because activation may have changed
   // them.
-  trial=new Label{Bounds=new Rectangle(30,108,530,26),ForeColor=Color.FromArgb(35,92,130)};activate=new Button{Text="Лицензия",Bounds=new Rectangle(590,102,135,35)};activate.Click+=delegate{using(LicenseForm f=new LicenseForm())f.ShowDialog(this);RefreshLicense();};
+  licenseStatus=new Label{Bounds=new Rectangle(30,108,530,26),ForeColor=Color.FromArgb(35,92,130)};activate=new Button{Text="Лицензия",Bounds=new Rectangle(590,102,135,35)};activate.Click+=delegate{using(LicenseForm f=new LicenseForm())f.ShowDialog(this);RefreshLicense();};
   choose=new Button{Text="Выбрать запись",Bounds=new Rectangle(30,156,180,40)};choose.Click+=delegate{using(OpenFileDialog d=new OpenFileDialog{Title="Выберите аудио или видео",Filter="Аудио и видео|*.m4a;*.mp3;*.wav;*.ogg;*.mp4;*.mov;*.avi;*.flac;*.webm;*.aac;*.mkv|Все файлы|*.*"}){if(d.ShowDialog(this)==DialogResult.OK){media=d.FileName;fileLabel.Text=media;}}};
   fileLabel=new Label{Text="Файл ещё не выбран",Bounds=new Rectangle(30,209,696,47),AutoEllipsis=true};
   language=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Bounds=new Rectangle(225,162,180,30)};language.Items.AddRange(new object[]{"Русский","Английский","Определить язык"});language.SelectedIndex=0;
@@ -23,14 +23,14 @@ sealed class MainForm:Form{
   openFolder=new Button{Text="Открыть папку с результатами",Bounds=new Rectangle(30,501,285,36),Enabled=false};openFolder.Click+=delegate{if(media!=null)Process.Start(new ProcessStartInfo("explorer.exe",Common.Quote(Path.GetDirectoryName(media))){UseShellExecute=true});};
   // Server status is fetched only after the window is shown, and never in preview mode, so
   // off-screen rendering needs no network.
-  Label resultFormats=new Label{Text="Результат: TXT · таймкоды · SRT",Bounds=new Rectangle(393,510,334,25)};Controls.AddRange(new Control[]{title,intro,trial,activate,choose,fileLabel,language,start,status,log,openFolder,resultFormats});Shown+=async delegate{if(!AppEntry.Preview) await RefreshServer();};RefreshLicense();FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){MessageBox.Show("Дождитесь завершения расшифровки.");e.Cancel=true;}};
+  Label resultFormats=new Label{Text="Результат: TXT · таймкоды · SRT",Bounds=new Rectangle(393,510,334,25)};Controls.AddRange(new Control[]{title,intro,licenseStatus,activate,choose,fileLabel,language,start,status,log,openFolder,resultFormats});Shown+=async delegate{if(!AppEntry.Preview) await RefreshServer();};RefreshLicense();FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){MessageBox.Show("Дождитесь завершения расшифровки.");e.Cancel=true;}};
  }
- void RefreshLicense(){trial.Text=LicenseClient.Description;activate.Text=LicenseClient.Active?"Активирована":"Лицензия";}
+ void RefreshLicense(){licenseStatus.Text=LicenseClient.Description;activate.Text=LicenseClient.Active?"Активирована":"Лицензия";}
  /// <summary>
  /// The IsDisposed checks cover a window that closes before Status returns. A failure puts its
  /// message in the licence label.
  /// </summary>
- async Task RefreshServer(){try{await Task.Run(()=>LicenseClient.Status());if(!IsDisposed)RefreshLicense();}catch(Exception e){if(!IsDisposed)trial.Text=e.Message;}}
+ async Task RefreshServer(){try{await Task.Run(()=>LicenseClient.Status());if(!IsDisposed)RefreshLicense();}catch(Exception e){if(!IsDisposed)licenseStatus.Text=e.Message;}}
  /// <summary>
  /// Process output arrives on background threads, so lines are re-posted to the UI thread. The null
  /// line that ends each stream is dropped.
